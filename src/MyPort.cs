@@ -73,12 +73,11 @@ namespace COMTool {
         private void StopThread()
         {
             try {
-                // The reader sees this flag only between reads, and Join waits at most 100 ms
-                // while a read can block up to 2000 ms, so the thread may still be running after
-                // this returns.
+                // The reader sees this flag only between reads, and a read can block up to
+                // 2000 ms, so wait for it to end; StartThread can then start a new one.
                 pthreadrun = false;
                 if (workThread != null)
-                    workThread.Join(100);
+                    workThread.Join();
                 nowIsReceive = false;
             }
             catch { }
