@@ -14,6 +14,7 @@ namespace COMTool {
         internal TextBox receiveBox = new TextBox(), sendBox = new TextBox();
         internal Label countLabel = new Label();
         DateTime recStart, recLast;
+        Decoder decoder = Encoding.Default.GetDecoder();
 
         public MainForm()
         {
@@ -106,8 +107,11 @@ namespace COMTool {
         public void ShowReceiveData(byte[] data, int n)
         {
             recLast = DateTime.Now;
+            // The decoder keeps the first bytes of a character until the rest come in a later chunk.
+            char[] text = new char[decoder.GetCharCount(data, 0, n)];
+            decoder.GetChars(data, 0, n, text, 0);
             BeginInvoke((MethodInvoker)delegate {
-                receiveBox.AppendText(Encoding.Default.GetString(data, 0, n));
+                receiveBox.AppendText(new string(text));
                 ShowCount();
             });
         }

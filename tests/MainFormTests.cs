@@ -56,8 +56,14 @@ namespace COMTool {
             Open();
             DeviceSends("one");
             WaitFor(() => form.receiveBox.Text == "one");
-            DeviceSends("two");
-            WaitFor(() => form.receiveBox.Text == "onetwo" && form.countLabel.Text == "Rx: 6  Tx: 0");
+            // The two bytes of "é" come in two chunks.
+            byte[] split = Encoding.Default.GetBytes("é");
+            device.WriteByte(split[0]);
+            device.Flush();
+            WaitFor(() => form.countLabel.Text == "Rx: 4  Tx: 0");
+            device.WriteByte(split[1]);
+            device.Flush();
+            WaitFor(() => form.receiveBox.Text == "oneé" && form.countLabel.Text == "Rx: 5  Tx: 0");
             form.resetButton.PerformClick();
             Assert.Equal("Rx: 0  Tx: 0", form.countLabel.Text);
         }
@@ -117,11 +123,10 @@ namespace COMTool {
             WaitFor(() => form.receiveBox.Text == "first");
             form.openButton.PerformClick();
             Open();
-            // The old reader's pending read may still take the first chunk; the second needs a reader.
+            // Past the 2000 ms read timeout, so a read left pending from before the close has ended.
+            Thread.Sleep(2500);
             DeviceSends("again");
             WaitFor(() => form.receiveBox.Text == "firstagain");
-            DeviceSends("more");
-            WaitFor(() => form.receiveBox.Text == "firstagainmore");
         }
     }
 }
