@@ -17,14 +17,14 @@ namespace COMTool {
 
         public long SendStatistic
         {
-            get { return lstatsend; }
-            set { lstatsend = value; }
+            get { return sendStatistic; }
+            set { sendStatistic = value; }
         }
 
         public long SendFileSize
         {
-            get { return FileSize; }
-            set { FileSize = value; }
+            get { return fileSize; }
+            set { fileSize = value; }
         }
 
         public long SentCount
@@ -41,8 +41,8 @@ namespace COMTool {
 
         public long RecStatistic
         {
-            get { return lstat; }
-            set { lstat = value; }
+            get { return recStatistic; }
+            set { recStatistic = value; }
         }
         #endregion
 
@@ -91,17 +91,17 @@ namespace COMTool {
             try {
                 // ReadBufferSize must already be set, which OpenPort does before starting this
                 // thread.
-                byte[] ReDatas = new byte[workSP.ReadBufferSize];
+                byte[] readBuffer = new byte[workSP.ReadBufferSize];
                 while (pthreadrun && workSP.IsOpen) {
                     try {
                         int n;
                         // Read blocks up to ReadTimeout (2000 ms); when nothing arrives it throws
                         // TimeoutException, which is how the end of a receive burst is detected.
-                        if ((n = workSP.Read(ReDatas, 0, ReDatas.Length)) > 0) {
+                        if ((n = workSP.Read(readBuffer, 0, readBuffer.Length)) > 0) {
                             // Copy only the n bytes read so the window gets a buffer sized to this
                             // chunk and the shared read buffer can be reused on the next pass.
                             byte[] redata = new byte[n];
-                            Array.Copy(ReDatas, redata, n);
+                            Array.Copy(readBuffer, redata, n);
                             Program.mainForm.isReceive = true;
                             // First chunk after a timeout starts a new burst: notify the window
                             // once and restart the per-burst byte count.
@@ -204,12 +204,12 @@ namespace COMTool {
         #endregion
 
         static bool autoReopen;
-        long lstatsend;
-        long FileSize;
+        long sendStatistic;
+        long fileSize;
         long sentCount;
         SerialPort workSP;
         public long iTx = 0, iRx = 0;
-        long lstat;
+        long recStatistic;
         Thread workThread;
     };
 }
